@@ -1,0 +1,8 @@
+namespace NotepadPlusPlusClone.Models;
+
+public enum DocumentViewMode
+{
+    Source,
+    Split,
+    Preview
+}

@@ -1,0 +1,7 @@
+namespace NotepadPlusPlusClone.Models;
+
+public enum FindInFilesScope
+{
+    OpenDocuments,
+    Directory
+}

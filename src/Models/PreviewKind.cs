@@ -1,0 +1,10 @@
+namespace NotepadPlusPlusClone.Models;
+
+public enum PreviewKind
+{
+    None,
+    Markdown,
+    Csv,
+    Svg,
+    Json
+}
