@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Text.Json;
 using NotepadPlusPlusClone.Helpers;
-using NotepadPlusPlusClone.Interfaces;
 
 namespace NotepadPlusPlusClone.Services;
 

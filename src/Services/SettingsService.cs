@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using NotepadPlusPlusClone.Helpers;
-using NotepadPlusPlusClone.Interfaces;
 using NotepadPlusPlusClone.Models;
 
 namespace NotepadPlusPlusClone.Services;

@@ -1,12 +1,5 @@
 namespace NotepadPlusPlusClone.Models;
 
-public enum FindInFilesScope
-{
-    CurrentDocument,
-    OpenDocuments,
-    Directory
-}
-
 public sealed class FindInFilesSearchOptions
 {
     public required string SearchText { get; init; }

@@ -11,7 +11,7 @@ namespace NotepadPlusPlusClone.Services
     {
         private const string DefaultFilter = "All Files (*.*)|*.*|C# Files (*.cs)|*.cs|Python Files (*.py)|*.py|JavaScript Files (*.js)|*.js|HTML Files (*.html;*.htm)|*.html;*.htm|CSS Files (*.css)|*.css|XML Files (*.xml)|*.xml|JSON Files (*.json)|*.json|SQL Files (*.sql)|*.sql|C/C++ Files (*.c;*.cpp;*.h;*.hpp)|*.c;*.cpp;*.h;*.hpp|Java Files (*.java)|*.java|Text Files (*.txt)|*.txt";
 
-        public string? ShowOpenFileDialog(string filter)
+        public string? ShowOpenFileDialog(string filter = "")
         {
             var dialog = new OpenFileDialog
             {
@@ -31,12 +31,12 @@ namespace NotepadPlusPlusClone.Services
             return dialog.ShowDialog() == true ? dialog.FileNames : null;
         }
 
-        public string? ShowSaveFileDialog(string filter, string defaultFileName)
+        public string? ShowSaveFileDialog(string filter = "", string initialFileName = "")
         {
             var dialog = new SaveFileDialog
             {
                 Filter = string.IsNullOrEmpty(filter) ? DefaultFilter : filter,
-                FileName = defaultFileName ?? ""
+                FileName = initialFileName ?? ""
             };
             return dialog.ShowDialog() == true ? dialog.FileName : null;
         }

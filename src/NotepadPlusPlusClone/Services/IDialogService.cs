@@ -9,13 +9,13 @@ namespace NotepadPlusPlusClone.Services;
 public interface IDialogService
 {
     /// <summary>Shows an Open File dialog. Returns the selected file path, or null if cancelled.</summary>
-    string ShowOpenFileDialog(string filter);
+    string ShowOpenFileDialog(string filter = "");
 
     /// <summary>Shows an Open Multiple Files dialog. Returns selected file paths, or empty array if cancelled.</summary>
     string[] ShowOpenMultipleFilesDialog(string filter);
 
     /// <summary>Shows a Save File dialog. Returns the selected file path, or null if cancelled.</summary>
-    string ShowSaveFileDialog(string filter, string defaultFileName);
+    string ShowSaveFileDialog(string filter = "", string initialFileName = "");
 
     /// <summary>Shows a save confirmation prompt (Yes / No / Cancel).</summary>
     MessageBoxResult ShowSaveConfirmation(string fileName);

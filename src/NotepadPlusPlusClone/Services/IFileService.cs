@@ -11,8 +11,8 @@ public interface IFileService
     /// Reads the file at the specified path, auto-detecting encoding and preserving line endings.
     /// </summary>
     /// <param name="filePath">Absolute path to the file.</param>
-    /// <returns>Tuple of (content, encoding, hasBom, fileSize, isBinary).</returns>
-    (string Content, Encoding Encoding, bool HasBom, long FileSize, bool IsBinary) ReadFile(string filePath);
+    /// <returns>Tuple of (content, encoding, hasBom, fileSizeBytes, isLargeFileMode).</returns>
+    (string content, Encoding encoding, bool hasBom, long fileSizeBytes, bool isLargeFileMode) ReadFile(string filePath);
 
     /// <summary>
     /// Writes content to the specified path using an atomic write pattern.

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using NotepadPlusPlusClone.Interfaces;
 
 namespace NotepadPlusPlusClone.Services;
 

@@ -1,4 +1,3 @@
-using NotepadPlusPlusClone.Interfaces;
 
 namespace NotepadPlusPlusClone.Services;
 

@@ -4,7 +4,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using ICSharpCode.AvalonEdit;
 using Microsoft.Win32;
-using NotepadPlusPlusClone.Infrastructure;
 using NotepadPlusPlusClone.ViewModels;
 
 namespace NotepadPlusPlusClone.Views
