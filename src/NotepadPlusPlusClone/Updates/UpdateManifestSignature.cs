@@ -84,7 +84,7 @@ public static class UpdateManifestSignatureParser
         return count == AllowedPropertyNames.Length;
     }
 
-    private static bool TryReadString(JsonElement root, string propertyName, out string value)
+    internal static bool TryReadString(JsonElement root, string propertyName, out string value)
     {
         value = string.Empty;
         if (!root.TryGetProperty(propertyName, out var property) || property.ValueKind != JsonValueKind.String)
