@@ -9,7 +9,9 @@ public class FileServiceTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("npp-file-").FullName;
     private readonly FileService _service = new(new EncodingDetectionService());
 
-    static FileServiceTests() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+    // SupportedEncodings.Ansi is code page 1252; registered once, before any test touches it.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void RegisterCodePages() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
@@ -29,5 +31,44 @@ public class FileServiceTests : IDisposable
         var bytes = File.ReadAllBytes(path);
         Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes[..3]);
         Assert.Equal("héllo\r\nworld!", _service.ReadFile(path).content);
+    }
+
+    [Fact]
+    public void Open_FallsBackToAnsiForInvalidUtf8_AndSavesItBack()
+    {
+        var path = Path.Combine(_dir, "ansi.txt");
+        var bytes = new byte[] { (byte)'c', (byte)'a', (byte)'f', 0xE9 };
+        File.WriteAllBytes(path, bytes);
+
+        var (content, encoding, hasBom, _, _) = _service.ReadFile(path);
+        Assert.Equal("café", content);
+        Assert.Equal(1252, encoding.CodePage);
+
+        _service.WriteFile(path, content, encoding, hasBom);
+        Assert.Equal(bytes, File.ReadAllBytes(path));
+    }
+
+    [Fact]
+    public void Open_LargeFileModeAtThreshold_AndRefusesOverMaximum()
+    {
+        // Sparse files: cheap to create on Linux. UTF-16 BOM halves the text held in memory.
+        var large = Path.Combine(_dir, "large.txt");
+        using (var stream = File.Create(large))
+        {
+            stream.Write([0xFF, 0xFE]);
+            stream.SetLength(FileService.LARGE_FILE_THRESHOLD_BYTES);
+        }
+        Assert.True(_service.ReadFile(large).isLargeFileMode);
+
+        var tooLarge = Path.Combine(_dir, "too-large.txt");
+        using (var stream = File.Create(tooLarge))
+            stream.SetLength(FileService.MAX_FILE_SIZE_BYTES + 1);
+        Assert.Throws<IOException>(() => _service.ReadFile(tooLarge));
+    }
+
+    [Fact]
+    public void Open_MissingFileThrows()
+    {
+        Assert.Throws<FileNotFoundException>(() => _service.ReadFile(Path.Combine(_dir, "missing.txt")));
     }
 }
