@@ -246,5 +246,20 @@ public sealed partial class MarkdownRenderingService : IMarkdownRenderingService
             _fallback = fallback;
             _isDarkTheme = isDarkTheme;
         }
+
+        protected override void Write(HtmlRenderer renderer, CodeBlock obj)
+        {
+            string? highlighted = obj is FencedCodeBlock fenced
+                ? CodeBlockHtmlHighlighter.TryHighlight(obj.Lines.ToString(), fenced.Info, _isDarkTheme)
+                : null;
+            if (highlighted is null)
+            {
+                ((IMarkdownObjectRenderer)_fallback).Write(renderer, obj);
+                return;
+            }
+
+            renderer.EnsureLine();
+            renderer.Write("<pre").WriteAttributes(obj).Write("><code>").Write(highlighted).WriteLine("</code></pre>");
+        }
     }
 }
