@@ -79,8 +79,8 @@ namespace NotepadPlusPlusClone
             base.OnStartup(e);
 
             _singleInstanceService?.StartListening(
-                onFile: filePath => Dispatcher.BeginInvoke(new Action(() => OpenIncomingFile(filePath))),
-                onActivate: () => Dispatcher.BeginInvoke(new Action(ActivateMainWindow)));
+                onFileReceived: filePath => Dispatcher.BeginInvoke(new Action(() => OpenIncomingFile(filePath))),
+                onActivateRequested: () => Dispatcher.BeginInvoke(new Action(ActivateMainWindow)));
         }
 
         protected override void OnExit(ExitEventArgs e)

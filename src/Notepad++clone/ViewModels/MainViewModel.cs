@@ -1516,7 +1516,7 @@ public partial class MainViewModel : ObservableObject
             return rememberedMode;
         }
 
-        bool usesLegacyPreviewMode = kind is PreviewKind.Markdown or PreviewKind.Html
+        bool usesLegacyPreviewMode = kind is PreviewKind.Markdown
             && Enum.IsDefined(Settings.LastViewMode);
         return usesLegacyPreviewMode ? Settings.LastViewMode : DocumentViewMode.Source;
     }

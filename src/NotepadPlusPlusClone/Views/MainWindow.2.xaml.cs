@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         _editorCommandService = new EditorCommandService();
         _bookmarkService = new BookmarkService();
         _tabFileActionService = new TabFileActionService();
-        _contextMenuService = new ContextMenuService();
+        _contextMenuService = new Services.ContextMenuService();
         _fileAssociationService = new FileAssociationService();
         var macroService = new MacroService();
         _updateService = new UpdateService(_logger);
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
             new FileChangeDetectionService(),
             macroService,
             _updateService,
-            createDefaultDocumentWhenEmpty: !hasCmdLineArgs);
+            createInitialDocument: !hasCmdLineArgs);
         DataContext = _viewModel;
 
         _findInFilesVm = new FindInFilesViewModel(new FindInFilesService(), new DialogService());
@@ -237,7 +237,7 @@ public partial class MainWindow : Window
 
         foreach (var item in e.NewItems)
         {
-            if (item is DocumentViewModel newDoc && !_previewPulseShownDocs.Contains(newDoc) && newDoc.SupportsPreview && newDoc.ViewMode == DocumentViewMode.Editor)
+            if (item is DocumentViewModel newDoc && !_previewPulseShownDocs.Contains(newDoc) && newDoc.SupportsPreview && newDoc.ViewMode == DocumentViewMode.Source)
             {
                 _previewPulseShownDocs.Add(newDoc);
                 _logger.LogInformation($"UI: opened preview-capable document '{newDoc.FilePath ?? newDoc.Title}'");
@@ -3096,7 +3096,7 @@ public partial class MainWindow : Window
                     MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;
 
-            if (!ContextMenuService.TryRunElevated(register ? "--register-context-menu" : "--unregister-context-menu"))
+            if (!Services.ContextMenuService.TryRunElevated(register ? "--register-context-menu" : "--unregister-context-menu"))
             {
                 MessageBox.Show(
                     "The operation was cancelled or failed. The context menu was not modified.",
