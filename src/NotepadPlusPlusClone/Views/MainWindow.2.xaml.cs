@@ -695,7 +695,13 @@ public partial class MainWindow : Window
         ApplyMarkdownSourceColorizer(editor);
         ApplyWordWrapToEditor(editor);
         if (editor.DataContext is DocumentViewModel scrollDoc)
+        {
+            // Put back the caret saved with the session; the caret handler above writes it back, so read both first.
+            var (caretLine, caretColumn) = (scrollDoc.CaretLine, scrollDoc.CaretColumn);
+            editor.TextArea.Caret.Line = caretLine;
+            editor.TextArea.Caret.Column = caretColumn;
             RestoreEditorScrollOffset(editor, scrollDoc);
+        }
 
         _findReplaceVm.SetEditor(editor);
         BindBracketTracker(editor);
