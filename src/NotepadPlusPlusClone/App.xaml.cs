@@ -220,10 +220,12 @@ namespace NotepadPlusPlusClone
                 {
                     try
                     {
-                        var svc = new SettingsService();
-                        svc.Load();
-                        svc.CurrentSettings.EnableFileLogging = false;
-                        svc.Save();
+                        // Change the settings MainWindow's view model holds, or its next save writes logging back on.
+                        if (Current.MainWindow?.DataContext is ViewModels.MainViewModel vm)
+                        {
+                            vm.Settings.EnableFileLogging = false;
+                            vm.SaveSettings();
+                        }
                     }
                     catch (Exception ex)
                     {
