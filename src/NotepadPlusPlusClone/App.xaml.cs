@@ -9,8 +9,8 @@ namespace NotepadPlusPlusClone
 {
     public partial class App : Application
     {
-        private const string LightThemeUri = "Resources/Themes/LightTheme.xaml";
-        private const string DarkThemeUri = "Resources/Themes/DarkTheme.xaml";
+        private const string LightThemeUri = "/NotepadPlusPlusClone/Resources/Themes/LightTheme.xaml";
+        private const string DarkThemeUri = "/NotepadPlusPlusClone/Resources/Themes/DarkTheme.xaml";
 
         private SingleInstanceService? _singleInstanceService;
         
@@ -79,8 +79,8 @@ namespace NotepadPlusPlusClone
             base.OnStartup(e);
 
             _singleInstanceService?.StartListening(
-                onFile: filePath => Dispatcher.BeginInvoke(new Action(() => OpenIncomingFile(filePath))),
-                onActivate: () => Dispatcher.BeginInvoke(new Action(ActivateMainWindow)));
+                onFileReceived: filePath => Dispatcher.BeginInvoke(new Action(() => OpenIncomingFile(filePath))),
+                onActivateRequested: () => Dispatcher.BeginInvoke(new Action(ActivateMainWindow)));
         }
 
         protected override void OnExit(ExitEventArgs e)
@@ -220,10 +220,12 @@ namespace NotepadPlusPlusClone
                 {
                     try
                     {
-                        var svc = new SettingsService();
-                        svc.Load();
-                        svc.CurrentSettings.EnableFileLogging = false;
-                        svc.Save();
+                        // Change the settings MainWindow's view model holds, or its next save writes logging back on.
+                        if (Current.MainWindow?.DataContext is ViewModels.MainViewModel vm)
+                        {
+                            vm.Settings.EnableFileLogging = false;
+                            vm.SaveSettings();
+                        }
                     }
                     catch (Exception ex)
                     {
