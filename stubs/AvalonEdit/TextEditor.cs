@@ -32,6 +32,9 @@ public class TextEditor : Control
     public static readonly DependencyProperty SyntaxHighlightingProperty = DependencyProperty.Register(
         nameof(SyntaxHighlighting), typeof(IHighlightingDefinition), typeof(TextEditor));
 
+    public static readonly DependencyProperty ShowLineNumbersProperty = DependencyProperty.Register(
+        nameof(ShowLineNumbers), typeof(bool), typeof(TextEditor));
+
     public TextEditor()
     {
         Focusable = true;
@@ -55,8 +58,14 @@ public class TextEditor : Control
         set => SetValue(SyntaxHighlightingProperty, value);
     }
 
-    public bool ShowLineNumbers { get; set; }
+    public bool ShowLineNumbers
+    {
+        get => (bool)GetValue(ShowLineNumbersProperty);
+        set => SetValue(ShowLineNumbersProperty, value);
+    }
+
     public bool IsReadOnly { get; set; }
+    public bool WordWrap { get; set; }
 
     public ScrollBarVisibility HorizontalScrollBarVisibility
     {
