@@ -33,4 +33,18 @@ public class DocumentViewModelTests
 
         Assert.Equal([2, 3], vm.BookmarkedLines);
     }
+
+    [Fact]
+    public void Zoom_ScalesTheEditorFontSize_AndTellsTheBinding()
+    {
+        var vm = new DocumentViewModel { BaseFontSize = 10 };
+        var changed = new List<string?>();
+        vm.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        vm.ZoomLevel = 1.5;
+        vm.BaseFontSize = 12;
+
+        Assert.Equal(18, vm.ZoomFontSize);
+        Assert.Equal(2, changed.Count(name => name == nameof(DocumentViewModel.ZoomFontSize)));
+    }
 }
