@@ -75,11 +75,13 @@ public static class WebView2Helper
         core.WebResourceRequested += (_, args) => args.Response = CreateResponse(webView, core, args.Request.Uri);
         core.NavigationStarting += (_, args) =>
         {
-            if (args.Uri.StartsWith(Origin, StringComparison.OrdinalIgnoreCase)) return;
+            if (string.Equals(args.Uri, Origin, StringComparison.OrdinalIgnoreCase)) return;
 
-            // A clicked link (or any other move away from the preview) never loads in-place
+            // A clicked link (or any other move away from the preview) never loads in-place;
+            // another address under the preview origin names no real place, so it goes nowhere
             args.Cancel = true;
-            WebBrowserHelper.OpenExternally(Uri.TryCreate(args.Uri, UriKind.Absolute, out var uri) ? uri : null);
+            if (!args.Uri.StartsWith(Origin, StringComparison.OrdinalIgnoreCase))
+                WebBrowserHelper.OpenExternally(Uri.TryCreate(args.Uri, UriKind.Absolute, out var uri) ? uri : null);
         };
         core.WebMessageReceived += (_, args) => OnWebMessage(webView, args.WebMessageAsJson);
     }

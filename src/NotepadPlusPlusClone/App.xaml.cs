@@ -35,7 +35,7 @@ namespace NotepadPlusPlusClone
             // single-instance lifetime is established. They exit immediately.
             if (e.Args.Length > 0 && HandleElevatedOperation(e.Args[0]))
             {
-                Shutdown();
+                Environment.Exit(Environment.ExitCode);
                 return;
             }
 
@@ -62,7 +62,7 @@ namespace NotepadPlusPlusClone
                     // An existing primary instance is now responsible for the startup files.
                     _singleInstanceService.Dispose();
                     _singleInstanceService = null;
-                    Shutdown();
+                    Environment.Exit(0);
                     return;
                 }
             }

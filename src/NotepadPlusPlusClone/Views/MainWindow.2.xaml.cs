@@ -982,7 +982,7 @@ public partial class MainWindow : Window
 
     private void UpdateZoomStatus(double zoomLevel)
     {
-        zoomStatusText.Text = $"{(int)(zoomLevel * 100)}%";
+        zoomStatusText.Text = $"{Math.Round(zoomLevel * 100)}%";
     }
 
     private void FoldingTimer_Tick(object? sender, EventArgs e)
@@ -1773,6 +1773,7 @@ public partial class MainWindow : Window
         };
         LogUiAction(enabled ? "Enable word wrap" : "Disable word wrap");
         _viewModel!.SetWordWrapEnabled(enabled);
+        SyncWordWrapUi();
     }
 
     private void SyncWordWrapUi()
