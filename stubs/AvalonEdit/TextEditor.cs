@@ -35,6 +35,9 @@ public class TextEditor : Control
     public static readonly DependencyProperty ShowLineNumbersProperty = DependencyProperty.Register(
         nameof(ShowLineNumbers), typeof(bool), typeof(TextEditor));
 
+    // Control's Background doesn't re-render by itself (templates bind it); this control paints it in OnRender.
+    static TextEditor() => BackgroundProperty.OverrideMetadata(typeof(TextEditor), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
+
     public TextEditor()
     {
         Focusable = true;
