@@ -42,6 +42,10 @@ public class TextEditor : Control
         AddVisualChild(TextArea);
         AddLogicalChild(TextArea);
         IsKeyboardFocusWithinChanged += (_, e) => TextArea.TextView.ShowCaret = (bool)e.NewValue;
+        Document = new TextDocument();
+        foreach (var (command, action) in new (RoutedCommand, Action)[] { (ApplicationCommands.Undo, Undo), (ApplicationCommands.Redo, Redo),
+            (ApplicationCommands.Cut, Cut), (ApplicationCommands.Copy, Copy), (ApplicationCommands.Paste, Paste), (ApplicationCommands.SelectAll, SelectAll) })
+            CommandBindings.Add(new CommandBinding(command, (_, _) => action()));
     }
 
     public event EventHandler? DocumentChanged;
@@ -112,8 +116,8 @@ public class TextEditor : Control
     public double ExtentHeight => TextArea.TextView.ExtentHeight;
     public double ViewportHeight => TextArea.TextView.ViewportHeight;
 
-    public void Undo() => Document?.Undo();
-    public void Redo() => Document?.Redo();
+    public void Undo() { if (!IsReadOnly) Document?.Undo(); }
+    public void Redo() { if (!IsReadOnly) Document?.Redo(); }
 
     public void Cut()
     {
@@ -164,6 +168,7 @@ public class TextEditor : Control
         int offset = caret.Offset;
         bool crlfBefore = offset >= 2 && doc.GetText(offset - 2, 2) == "\r\n";
         bool crlfAfter = offset + 2 <= doc.TextLength && doc.GetText(offset, 2) == "\r\n";
+        bool shift = e.KeyboardDevice.Modifiers.HasFlag(ModifierKeys.Shift);
         e.Handled = true;
         switch (e.Key)
         {
@@ -171,17 +176,21 @@ public class TextEditor : Control
             case Key.Back when SelectionLength == 0 && offset > 0: Select(offset - (crlfBefore ? 2 : 1), crlfBefore ? 2 : 1); ReplaceSelection(string.Empty); break;
             case Key.Delete when SelectionLength == 0 && offset < doc.TextLength: Select(offset, crlfAfter ? 2 : 1); ReplaceSelection(string.Empty); break;
             case Key.Back or Key.Delete: ReplaceSelection(string.Empty); break;
-            case Key.Left: MoveCaret(Math.Max(0, offset - (crlfBefore ? 2 : 1))); break;
-            case Key.Right: MoveCaret(Math.Min(doc.TextLength, offset + (crlfAfter ? 2 : 1))); break;
-            case Key.Up when caret.Line > 1: MoveCaret(TextArea.TextView.GetOffsetAtVisualColumn(doc.GetLineByNumber(caret.Line - 1), TextArea.TextView.GetVisualColumn(offset))); break;
-            case Key.Down when caret.Line < doc.LineCount: MoveCaret(TextArea.TextView.GetOffsetAtVisualColumn(doc.GetLineByNumber(caret.Line + 1), TextArea.TextView.GetVisualColumn(offset))); break;
+            case Key.Left: MoveCaret(Math.Max(0, offset - (crlfBefore ? 2 : 1)), shift); break;
+            case Key.Right: MoveCaret(Math.Min(doc.TextLength, offset + (crlfAfter ? 2 : 1)), shift); break;
+            case Key.Up when caret.Line > 1: MoveCaret(TextArea.TextView.GetOffsetAtVisualColumn(doc.GetLineByNumber(caret.Line - 1), TextArea.TextView.GetVisualColumn(offset)), shift); break;
+            case Key.Down when caret.Line < doc.LineCount: MoveCaret(TextArea.TextView.GetOffsetAtVisualColumn(doc.GetLineByNumber(caret.Line + 1), TextArea.TextView.GetVisualColumn(offset)), shift); break;
+            case Key.Home: MoveCaret(doc.GetLineByOffset(offset).Offset, shift); break;
+            case Key.End: MoveCaret(doc.GetLineByOffset(offset).EndOffset, shift); break;
             default: e.Handled = false; break;
         }
     }
 
-    private void MoveCaret(int offset)
+    /// <summary>Moves the caret; <paramref name="extend"/> selects from the selection's anchor (its end away from the caret) to it.</summary>
+    private void MoveCaret(int offset, bool extend = false)
     {
-        TextArea.SelectionLength = 0;
+        int anchor = CaretOffset == SelectionStart ? SelectionStart + SelectionLength : SelectionStart;
+        (TextArea.SelectionStart, TextArea.SelectionLength) = (Math.Min(anchor, offset), extend ? Math.Abs(offset - anchor) : 0);
         TextArea.Caret.Offset = offset;
         TextArea.Caret.BringCaretToView();
     }

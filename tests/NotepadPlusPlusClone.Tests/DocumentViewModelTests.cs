@@ -35,6 +35,20 @@ public class DocumentViewModelTests
     }
 
     [Fact]
+    public void Undo_AfterLoad_KeepsTheLoadedText_AndUndoesALaterEditBackToIt()
+    {
+        var vm = Load("a\nb");
+
+        vm.Document!.Undo();
+        Assert.Equal("a\nb", vm.Document.Text);
+        Assert.False(vm.IsModified);
+
+        vm.Document.Insert(1, "x");
+        vm.Document.Undo();
+        Assert.Equal("a\nb", vm.Document.Text);
+    }
+
+    [Fact]
     public void Zoom_ScalesTheEditorFontSize_AndTellsTheBinding()
     {
         var vm = new DocumentViewModel { BaseFontSize = 10 };

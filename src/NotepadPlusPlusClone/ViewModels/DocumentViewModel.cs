@@ -384,6 +384,7 @@ public partial class DocumentViewModel : ObservableObject
     {
         _suppressModifiedTracking = true;
         Document!.Text = text;
+        Document.UndoStack.ClearAll();
         _suppressModifiedTracking = false;
         IsModified = false;
     }

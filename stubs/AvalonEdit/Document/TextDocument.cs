@@ -20,7 +20,11 @@ public sealed class TextDocument
 
     public TextDocument() : this(string.Empty) { }
 
-    public TextDocument(string initialText) => _text = initialText ?? throw new ArgumentNullException(nameof(initialText));
+    public TextDocument(string initialText)
+    {
+        _text = initialText ?? throw new ArgumentNullException(nameof(initialText));
+        UndoStack = new UndoStack(() => { _undo.Clear(); _redo.Clear(); _group = null; });
+    }
 
     public event EventHandler<DocumentChangeEventArgs>? Changed;
 
@@ -35,6 +39,8 @@ public sealed class TextDocument
     public int LineCount => LineStarts.Count;
 
     public ITextSourceVersion Version => _version;
+
+    public UndoStack UndoStack { get; }
 
     private List<int> LineStarts => _lineStarts ??= ComputeLineStarts(_text);
 
@@ -141,4 +147,15 @@ public sealed class TextDocument
         _group = null;
         return true;
     }
+}
+
+/// <summary>The document's undo history; the document records and replays the edits itself.</summary>
+public sealed class UndoStack
+{
+    private readonly Action _clearAll;
+
+    internal UndoStack(Action clearAll) => _clearAll = clearAll;
+
+    /// <summary>Forgets every edit that could be undone or redone.</summary>
+    public void ClearAll() => _clearAll();
 }
