@@ -134,11 +134,14 @@ public static class TextFormattingHelper
             {
                 Indent = true,
                 IndentChars = "  ",
-                OmitXmlDeclaration = !text.TrimStart().StartsWith("<?xml", StringComparison.OrdinalIgnoreCase)
+                // A string writer would declare UTF-16, so the source's own declaration is written back as it stands.
+                OmitXmlDeclaration = true
             };
 
             using (var textWriter = new StringWriter())
             {
+                if (doc.Declaration != null)
+                    textWriter.Write(doc.Declaration + writerSettings.NewLineChars);
                 using (var writer = XmlWriter.Create(textWriter, writerSettings))
                     doc.WriteTo(writer);
                 return (textWriter.ToString(), null);

@@ -193,9 +193,8 @@ public partial class FindReplaceViewModel : ObservableObject
         if (UseRegex)
         {
             var regex = CreateRegex(searchBackward ? RegexOptions.RightToLeft : RegexOptions.None);
-            int searchStart = searchBackward ? 0 : startPos;
-            int length = searchBackward ? startPos : text.Length - startPos;
-            var match = regex.Match(text, searchStart, length);
+            // Starting at startPos (leftwards when backward) keeps anchors, boundaries and lookarounds on the whole text.
+            var match = regex.Match(text, startPos);
             if (match.Success)
                 return (match.Index, match.Length);
         }

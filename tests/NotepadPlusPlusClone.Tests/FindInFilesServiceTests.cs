@@ -60,6 +60,11 @@ public class FindInFilesServiceTests : IDisposable
         var result = await _service.ReplaceAllAsync(options, "<$1>", null, CancellationToken.None);
         Assert.Equal(3, result.TotalReplacements);
         Assert.Equal(new Dictionary<string, string> { ["new 1"] = "a <1> b <22>", ["/docs/b.txt"] = "<3>" }, result.DocumentReplacements);
+
+        // Replace takes the same per-line occurrences that search reports.
+        var anchored = new FindInFilesSearchOptions { SearchText = @"^(\d+)$", UseRegex = true, Scope = FindInFilesScope.OpenDocuments, OpenDocuments = [("new 1", null!, "1 a\r\n22\r\n3")] };
+        Assert.Equal(2, (await _service.SearchAsync(anchored, null, CancellationToken.None)).Count);
+        Assert.Equal("1 a\r\n<22>\r\n<3>", (await _service.ReplaceAllAsync(anchored, "<$1>", null, CancellationToken.None)).DocumentReplacements!["new 1"]);
     }
 
     [Fact]

@@ -6,6 +6,17 @@ namespace NotepadPlusPlusClone.Tests;
 public class PreviewRenderingTests
 {
     [Fact]
+    public void Markdown_RendersBlocksWithSourceLines_AndNoAuthorAttributes()
+    {
+        var html = new MarkdownRenderingService().RenderMarkdownToHtml("# Title {onclick=\"alert(1)\"}\n\n[a](javascript:alert(1)) <b>x</b>", isDarkTheme: false);
+
+        Assert.Contains("data-source-line=\"3\"", html);
+        Assert.Contains("href=\"blocked:", html);
+        Assert.Contains("&lt;b&gt;", html);
+        Assert.DoesNotContain("onclick=\"", html);
+    }
+
+    [Fact]
     public void Csv_RendersQuotedFieldsAsEncodedTableCells()
     {
         var html = new CsvRenderingService().RenderCsvToHtml("name;note\r\n\"Smith; J\";\"say \"\"<hi>\"\"\nagain\"\nshort", isDarkTheme: true, delimiter: ';');

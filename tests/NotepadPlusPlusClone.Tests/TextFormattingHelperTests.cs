@@ -33,6 +33,7 @@ public class TextFormattingHelperTests
         var (xml, xmlError) = TextFormattingHelper.PrettyPrintXml("<a><b x=\"1\">t</b><c/></a>");
         Assert.Null(xmlError);
         Assert.Equal("<a>\n  <b x=\"1\">t</b>\n  <c />\n</a>", xml.ReplaceLineEndings("\n"));
+        Assert.Equal("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<a />", TextFormattingHelper.PrettyPrintXml("<?xml version=\"1.0\" encoding=\"UTF-8\"?><a/>").Output.ReplaceLineEndings("\n"));
 
         var (yaml, yamlError) = TextFormattingHelper.PrettyPrintYaml("a:   1\nb: [x, y]\n");
         Assert.Null(yamlError);

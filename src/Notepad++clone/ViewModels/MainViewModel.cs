@@ -558,7 +558,8 @@ public partial class MainViewModel : ObservableObject
                 return true;
 
             case MacroActionType.SaveDocumentAsPath:
-                if (ActiveDocument == null || string.IsNullOrWhiteSpace(action.StringValue))
+                var saveDoc = ActivePane == 2 ? ActiveDocumentPane2 : ActiveDocument;
+                if (saveDoc == null || string.IsNullOrWhiteSpace(action.StringValue))
                     return true;
                 string savePath;
                 try
@@ -575,10 +576,10 @@ public partial class MainViewModel : ObservableObject
                     _logger.LogWarning($"Macro SaveDocumentAsPath rejected UNC path: '{savePath}'");
                     return true;
                 }
-                ActiveDocument.FilePath = savePath;
-                ActiveDocument.Title = Path.GetFileName(savePath);
-                ActiveDocument.SyntaxHighlighting = _syntaxService.GetHighlightingForFile(savePath);
-                SaveSpecificDocument(ActiveDocument);
+                saveDoc.FilePath = savePath;
+                saveDoc.Title = Path.GetFileName(savePath);
+                saveDoc.SyntaxHighlighting = _syntaxService.GetHighlightingForFile(savePath);
+                SaveSpecificDocument(saveDoc);
                 return true;
 
             case MacroActionType.CloseDocument:
@@ -758,17 +759,17 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    /// <summary>Closes a pristine unsaved New document, so an opened file does not sit beside an unneeded blank tab.</summary>
+    /// <summary>Closes a pristine unsaved New document, so an opened file does not sit beside an unneeded blank tab in pane 1.</summary>
     private void CloseUntouchedDefaultDocument()
     {
-        if (Documents.Count != 1)
+        if (Documents.Count != 1 || ActivePane == 2)
             return;
 
         var document = Documents[0];
         if (document.FilePath != null || document.IsModified || document.Document.TextLength > 0)
             return;
 
-        Documents.RemoveAt(0);
+        RemoveDocumentFromCollection(document, Documents);
     }
 
     /// <summary>
@@ -1212,10 +1213,10 @@ public partial class MainViewModel : ObservableObject
         if (!paneCollection.Contains(doc))
             throw new InvalidOperationException("The requested document is not open in the target pane.");
 
-        RecordMacroActionType(MacroActionType.CloseDocument, document: doc);
         LogUserAction($"Closing document tab in pane {pane}: '{doc.FilePath ?? doc.Title}'");
         if (!WillDocumentRemainOpenAfterPaneClose(doc, pane) && !ConfirmDocumentsCanClose(new[] { doc }))
             return;
+        RecordMacroActionType(MacroActionType.CloseDocument, document: doc);
 
         int removedIndex = paneCollection.IndexOf(doc);
         RemoveDocumentFromCollection(doc, paneCollection);
@@ -1228,7 +1229,6 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     public void CloseAllDocuments()
     {
-        RecordMacroActionType(MacroActionType.CloseAllDocuments);
         LogUserAction("Close all documents initiated");
 
         // Concat+Distinct: one deduped walk of both panes for the prompt/save pass, so a
@@ -1236,6 +1236,7 @@ public partial class MainViewModel : ObservableObject
         List<DocumentViewModel> allDocuments = Documents.Concat(DocumentsPane2).Distinct().ToList();
         if (!ConfirmDocumentsCanClose(allDocuments))
             return;
+        RecordMacroActionType(MacroActionType.CloseAllDocuments);
 
         foreach (var doc in allDocuments)
         {

@@ -88,7 +88,7 @@ public sealed class MarkdownSourceColorizer : DocumentColorizingTransformer
         }
 
         int listMarkerLength = GetListMarkerLength(lineText, markerStart);
-        if (listMarkerLength > 0)
+        if (listMarkerLength > 0 && !IsHorizontalRule(lineText, markerStart))
         {
             spans.Add(new MarkdownSourceSpan(markerStart, listMarkerLength, MarkdownSourceSpanKind.ListMarker));
             return;
@@ -122,12 +122,16 @@ public sealed class MarkdownSourceColorizer : DocumentColorizingTransformer
             }
 
             int closingIndex = lineText.IndexOf(closeMarker, openingIndex + 1);
-            if (closingIndex <= openingIndex + 1)
+            if (closingIndex < 0)
             {
                 return;
             }
 
-            spans.Add(new MarkdownSourceSpan(openingIndex, closingIndex - openingIndex + 1, kind));
+            // An empty pair is skipped, so a later span on the line is still found.
+            if (closingIndex > openingIndex + 1)
+            {
+                spans.Add(new MarkdownSourceSpan(openingIndex, closingIndex - openingIndex + 1, kind));
+            }
             searchFrom = closingIndex + 1;
         }
     }

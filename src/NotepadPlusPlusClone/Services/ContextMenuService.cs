@@ -97,8 +97,7 @@ public sealed class ContextMenuService : IContextMenuService
                 return false;
             }
 
-            process.WaitForExit(10000);
-            return process.ExitCode == 0;
+            return process.WaitForExit(10000) && process.ExitCode == 0;
         }
         catch (System.ComponentModel.Win32Exception)
         {

@@ -339,8 +339,16 @@ namespace NotepadPlusPlusClone.Services
 
                 var pattern = options.WholeWord ? $@"\b(?:{options.SearchText})\b" : options.SearchText;
                 var regex = new Regex(pattern, regexOptions, REGEX_TIMEOUT);
-                var count = regex.Matches(content).Count;
-                return count > 0 ? (regex.Replace(content, replaceText), count) : (content, 0);
+                // Line by line, as search matches, so replace takes the occurrences that search reported.
+                var lines = content.Split('\n');
+                var count = 0;
+                for (var i = 0; i < lines.Length; i++)
+                {
+                    var lineText = lines[i].TrimEnd('\r');
+                    count += regex.Matches(lineText).Count;
+                    lines[i] = regex.Replace(lineText, replaceText) + lines[i][lineText.Length..];
+                }
+                return count > 0 ? (string.Join('\n', lines), count) : (content, 0);
             }
 
             // Plain text replacement must match the same occurrences reported by search.
@@ -411,7 +419,14 @@ namespace NotepadPlusPlusClone.Services
                 IEnumerable<string> enumeratedFiles;
                 try
                 {
-                    enumeratedFiles = Directory.EnumerateFiles(directory, pattern, searchOption);
+                    // Skips subfolders that cannot be read, instead of failing the whole scan while enumerating.
+                    enumeratedFiles = Directory.EnumerateFiles(directory, pattern, new EnumerationOptions
+                    {
+                        RecurseSubdirectories = searchOption == SearchOption.AllDirectories,
+                        IgnoreInaccessible = true,
+                        AttributesToSkip = 0,
+                        MatchType = MatchType.Win32
+                    });
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {

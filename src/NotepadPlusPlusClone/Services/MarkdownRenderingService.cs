@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using Markdig;
+using Markdig.Extensions.GenericAttributes;
 using Markdig.Renderers;
 using Markdig.Renderers.Html;
 using Markdig.Renderers.Html.Inlines;
@@ -16,12 +17,17 @@ namespace NotepadPlusPlusClone.Services;
 /// </summary>
 public sealed partial class MarkdownRenderingService : IMarkdownRenderingService
 {
-    // The advanced extensions pipeline with raw HTML disabled.
-    private static readonly MarkdownPipeline Pipeline =
-        new MarkdownPipelineBuilder()
+    // The advanced extensions pipeline with raw HTML and generic attributes ({...} on blocks and inlines) disabled.
+    private static readonly MarkdownPipeline Pipeline = BuildPipeline();
+
+    private static MarkdownPipeline BuildPipeline()
+    {
+        var builder = new MarkdownPipelineBuilder()
             .UseAdvancedExtensions()
-            .DisableHtml()
-            .Build();
+            .DisableHtml();
+        builder.Extensions.TryRemove<GenericAttributesExtension>();
+        return builder.Build();
+    }
 
     private const string AlertCss = """
 

@@ -102,8 +102,9 @@ namespace NotepadPlusPlusClone.Services
             }
             catch (Exception ex)
             {
+                // Rethrown so TryRead keeps the last known theme instead of reporting light.
                 LogFirstReadFailure(ex);
-                return false;
+                throw;
             }
         }
 

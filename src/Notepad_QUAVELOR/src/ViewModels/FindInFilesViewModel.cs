@@ -99,6 +99,10 @@ public partial class FindInFilesViewModel : ObservableObject
             StatusText = matches.Count == 0 ? "No matches found." : $"{matches.Count} match(es) in {fileCount} file(s).";
             IsResultsPanelVisible = matches.Count > 0;
         }
+        catch (OperationCanceledException) when (_cts?.Token != token)
+        {
+            // Superseded by a newer search or replace, which now owns the status.
+        }
         catch (OperationCanceledException)
         {
             StatusText = "Search cancelled.";
@@ -125,9 +129,12 @@ public partial class FindInFilesViewModel : ObservableObject
         }
         finally
         {
-            IsSearching = false;
-            ClearProgressDisplay();
-            _isReplaceOperationInProgress = false;
+            if (_cts?.Token == token)
+            {
+                IsSearching = false;
+                ClearProgressDisplay();
+                _isReplaceOperationInProgress = false;
+            }
         }
     }
 
@@ -180,6 +187,10 @@ public partial class FindInFilesViewModel : ObservableObject
             GroupedResults.Clear();
             IsResultsPanelVisible = false;
         }
+        catch (OperationCanceledException) when (_cts?.Token != token)
+        {
+            // Superseded by a newer search or replace, which now owns the status.
+        }
         catch (OperationCanceledException)
         {
             StatusText = "Replace cancelled.";
@@ -202,9 +213,12 @@ public partial class FindInFilesViewModel : ObservableObject
         }
         finally
         {
-            IsSearching = false;
-            ClearProgressDisplay();
-            _isReplaceOperationInProgress = false;
+            if (_cts?.Token == token)
+            {
+                IsSearching = false;
+                ClearProgressDisplay();
+                _isReplaceOperationInProgress = false;
+            }
         }
     }
 
