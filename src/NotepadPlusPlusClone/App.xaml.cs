@@ -9,8 +9,8 @@ namespace NotepadPlusPlusClone
 {
     public partial class App : Application
     {
-        private const string LightThemeUri = "/NotepadPlusPlusClone/Resources/Themes/LightTheme.xaml";
-        private const string DarkThemeUri = "/NotepadPlusPlusClone/Resources/Themes/DarkTheme.xaml";
+        private const string LightThemeUri = "Resources/Themes/LightTheme.xaml";
+        private const string DarkThemeUri = "Resources/Themes/DarkTheme.xaml";
 
         private SingleInstanceService? _singleInstanceService;
         
