@@ -41,7 +41,7 @@ public partial class MainWindow : Window
     private FoldingService _foldingService = new();
     private FindInFilesDialog? _findInFilesDialog;
     private FindInFilesViewModel? _findInFilesVm;
-    private GridLength _findInFilesPanelHeight = new(180);
+    private GridLength _findInFilesPanelHeight = new(Helpers.FindInFilesPanelLayoutHelper.DEFAULT_PANEL_HEIGHT);
     private DispatcherTimer? _foldingTimer;
     private readonly DispatcherTimer _previewRefreshTimer;
     private readonly DocumentPreviewCoordinator _previewCoordinator;
@@ -1368,9 +1368,9 @@ public partial class MainWindow : Window
     {
         if (_findInFilesVm!.IsResultsPanelVisible)
         {
-            findInFilesPanelRow.MinHeight = 100;
+            findInFilesPanelRow.MinHeight = Helpers.FindInFilesPanelLayoutHelper.MINIMUM_PANEL_HEIGHT;
             findInFilesPanelRow.Height = Helpers.FindInFilesPanelLayoutHelper.GetVisiblePanelHeight(_findInFilesPanelHeight);
-            findInFilesSplitterRow.Height = new GridLength(5);
+            findInFilesSplitterRow.Height = new GridLength(Helpers.FindInFilesPanelLayoutHelper.SPLITTER_HEIGHT);
             findInFilesPanelSplitter.Visibility = Visibility.Visible;
             findInFilesPanel.Visibility = Visibility.Visible;
         }
