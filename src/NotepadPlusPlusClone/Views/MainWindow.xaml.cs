@@ -714,7 +714,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        double savedOffset = offset;
         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
         {
             if (!ReferenceEquals(editor.DataContext, doc))
@@ -724,7 +723,7 @@ public partial class MainWindow : Window
 
             var tv = editor.TextArea.TextView;
             double maxOffset = Math.Max(0, tv.DocumentHeight - tv.ActualHeight);
-            editor.ScrollToVerticalOffset(Math.Min(savedOffset, maxOffset));
+            editor.ScrollToVerticalOffset(Math.Min(offset, maxOffset));
         });
     }
 
@@ -2239,9 +2238,8 @@ public partial class MainWindow : Window
     {
         var doc = GetActiveDocumentForFocusedPane();
         if (doc == null) return;
-        var hl = HighlightingManager.Instance.HighlightingDefinitions
+        doc.SyntaxHighlighting = HighlightingManager.Instance.HighlightingDefinitions
                     .FirstOrDefault(d => string.Equals(d.Name, languageName, StringComparison.OrdinalIgnoreCase));
-        doc.SyntaxHighlighting = hl;
     }
 
     private void MinifyJson_Click(object sender, RoutedEventArgs e)
@@ -3008,12 +3006,11 @@ public partial class MainWindow : Window
 
         foreach (var lang in _viewModel!.Languages)
         {
-            var capturedLang = lang;
             var item = new MenuItem { Header = lang.Name };
             item.Click += (_, _) =>
             {
                 var doc = GetDocFromContextMenuItem(langMenu);
-                if (doc != null) doc.SyntaxHighlighting = capturedLang;
+                if (doc != null) doc.SyntaxHighlighting = lang;
             };
             langMenu.Items.Add(item);
         }
