@@ -590,7 +590,7 @@ public partial class MainWindow : Window
     /// </summary>
     private FrameworkElement BuildRecentFileMenuHeader(string path, int displayNumber, bool isPinned)
     {
-        var grid = new DockPanel { LastChildFill = true };
+        var panel = new DockPanel { LastChildFill = true };
 
         var pinButton = new Button
         {
@@ -626,10 +626,10 @@ public partial class MainWindow : Window
             VerticalAlignment = System.Windows.VerticalAlignment.Center,
         };
 
-        grid.Children.Add(pinButton); // Right (added first so DockPanel docks it right)
-        grid.Children.Add(pathText); // Fill (fill last so it occupies remaining space)
+        panel.Children.Add(pinButton); // Right (added first so DockPanel docks it right)
+        panel.Children.Add(pathText); // Fill (fill last so it occupies remaining space)
 
-        return grid;
+        return panel;
     }
 
     private void RecentFilePinButton_Click(object sender, RoutedEventArgs e)
@@ -680,11 +680,11 @@ public partial class MainWindow : Window
         AttachBracketRenderer(editor);
         AttachBookmarkRenderer(editor);
 
-        if (editor.DataContext is DocumentViewModel doc2 && !doc2.IsLargeFileMode)
+        if (editor.DataContext is DocumentViewModel foldingDoc && !foldingDoc.IsLargeFileMode)
         {
             _foldingService.InstallFolding(editor);
-            _foldingService.UpdateFoldings(editor, doc2.LanguageName);
-            UpdateZoomStatus(doc2.ZoomLevel);
+            _foldingService.UpdateFoldings(editor, foldingDoc.LanguageName);
+            UpdateZoomStatus(foldingDoc.ZoomLevel);
         }
         else
         {
