@@ -106,25 +106,25 @@ public partial class FindInFilesViewModel : ObservableObject
         catch (OperationCanceledException)
         {
             StatusText = "Search cancelled.";
-            // FIND-13: Log cancellation
+            // Log cancellation
             _logger.LogInformation("Find in Files search cancelled by user.");
         }
         catch (RegexMatchTimeoutException ex)
         {
             StatusText = "Search timed out — the regex pattern may be too complex.";
-            // FIND-13: Log timeouts
+            // Log timeouts
             _logger.LogWarning("Find in Files search timed out (regex: '" + SearchText + "'): " + ex.Message);
         }
         catch (ArgumentException ex) when (UseRegex)
         {
             StatusText = "Invalid regex: " + ex.Message;
-            // FIND-13: Log invalid regex
+            // Log invalid regex
             _logger.LogWarning("Find in Files invalid regex pattern '" + SearchText + "': " + ex.Message);
         }
         catch (Exception ex)
         {
             StatusText = "Search failed: " + ex.Message;
-            // FIND-13: Log unexpected errors at Error level
+            // Log unexpected errors at Error level
             _logger.LogError(ex, "Find in Files search failed unexpectedly.");
         }
         finally
