@@ -425,9 +425,9 @@ public partial class FindReplaceViewModel : ObservableObject
                 if (!match.HasValue)
                     break;
                 // Guard against zero-length regex matches (e.g. \r? at EOF) causing infinite loop
-                if (match.Value.Item2 > 0)
-                    matches.Add((match.Value.Item1, match.Value.Item2));
-                pos = match.Value.Item1 + Math.Max(1, match.Value.Item2);
+                if (match.Value.Length > 0)
+                    matches.Add((match.Value.Index, match.Value.Length));
+                pos = match.Value.Index + Math.Max(1, match.Value.Length);
             }
         }
         catch (ArgumentException ex) when (UseRegex)
