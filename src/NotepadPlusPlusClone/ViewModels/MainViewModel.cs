@@ -201,8 +201,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         // Guarantee the settings object backing the macro list is never null.
-        AppSettings settings = Settings;
-        settings.SavedMacro ??= new SavedMacro();
+        Settings.SavedMacro ??= new SavedMacro();
 
         Languages = _syntaxService.GetAvailableLanguages();
 
