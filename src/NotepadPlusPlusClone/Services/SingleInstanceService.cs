@@ -21,7 +21,7 @@ public sealed class SingleInstanceService : IDisposable
     // identical pipe name, while other users get their own
     // pipe and cannot forward file paths to this instance.
     private static readonly string MUTEX_NAME = MUTEX_BASE_NAME + "_" + CurrentUserSid();
-    private static readonly string PIPE_NAME = "NotepadPlusPlusClone_FilePipe" + "_" + CurrentUserSid();
+    private static readonly string PIPE_NAME = PIPE_BASE_NAME + "_" + CurrentUserSid();
     private const string PIPE_BASE_NAME = "NotepadPlusPlusClone_FilePipe";
     private const int PIPE_CONNECT_TIMEOUT_MS = 5000;
     private Mutex? _mutex;
