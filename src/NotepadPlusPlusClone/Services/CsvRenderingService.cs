@@ -161,7 +161,6 @@ public sealed class CsvRenderingService : ICsvRenderingService
         sb.AppendLine("</tr></thead>");
 
         // Data rows (capped)
-        bool truncated = false;
         int totalDataRows = rows.Count - 1; // exclude header
         int rowsToRender = Math.Min(totalDataRows, MAX_PREVIEW_ROWS);
         sb.AppendLine("<tbody>");
@@ -182,11 +181,6 @@ public sealed class CsvRenderingService : ICsvRenderingService
 
         // Truncation notice — appended after the table
         if (totalDataRows > MAX_PREVIEW_ROWS)
-        {
-            truncated = true;
-        }
-
-        if (truncated)
         {
             sb.Append("<p class=\"truncation-notice\">Showing first ")
               .Append(MAX_PREVIEW_ROWS.ToString("N0"))

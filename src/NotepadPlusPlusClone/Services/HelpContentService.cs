@@ -297,8 +297,7 @@ public sealed class HelpContentService : IHelpContentService
         var markdown = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var topic in _topics)
         {
-            var markdownText = ReadRequiredHelpText(topic.FileName, topic.Id);
-            markdown[topic.Id] = markdownText;
+            markdown[topic.Id] = ReadRequiredHelpText(topic.FileName, topic.Id);
         }
 
         return markdown;
