@@ -218,7 +218,7 @@ namespace NotepadPlusPlusClone.Services
 
             using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(5));
 
-            byte[]? manifestBytes = await _httpClient.GetBytesAsync(_manifestUri, 16384, cts.Token).ConfigureAwait(false);
+            byte[]? manifestBytes = await _httpClient.GetBytesAsync(_manifestUri, UpdateManifestTrustConstants.MaxManifestBytes, cts.Token).ConfigureAwait(false);
             if (manifestBytes is null || manifestBytes.Length == 0)
             {
                 LogInformation("Update check: manifest not available (non-fatal).");
@@ -226,7 +226,7 @@ namespace NotepadPlusPlusClone.Services
                 return;
             }
 
-            string? signatureJson = await _httpClient.GetStringAsync(_manifestSignatureUri, 4096, cts.Token).ConfigureAwait(false);
+            string? signatureJson = await _httpClient.GetStringAsync(_manifestSignatureUri, UpdateManifestTrustConstants.MaxSignatureEnvelopeBytes, cts.Token).ConfigureAwait(false);
             if (!UpdateManifestTrustVerifier.TryVerify(manifestBytes, signatureJson, _keyRing, out _))
             {
                 LogWarning("Update check: signed manifest verification failed; refusing to download.");
