@@ -21,7 +21,7 @@ namespace NotepadPlusPlusClone.Services
         private bool _listening;
 
         public WindowsThemeSource()
-            : this(ReadAppsUseLightTheme, CaptureUiPost(), listen: true)
+            : this(ReadAppsDark, CaptureUiPost(), listen: true)
         {
         }
 
@@ -92,7 +92,7 @@ namespace NotepadPlusPlusClone.Services
             }
         }
 
-        private static bool ReadAppsUseLightTheme()
+        private static bool ReadAppsDark()
         {
             try
             {
