@@ -48,7 +48,7 @@ namespace NotepadPlusPlusClone
             string logPath = System.IO.Path.Combine(
                 System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NotepadPlusPlusClone"),
                 "NotepadPlusPlusClone.log");
-            _fileLogSink = new FileLogSink(logPath, 5242880L);
+            _fileLogSink = new FileLogSink(logPath, FileLogSink.DefaultMaxFileSizeBytes);
             FileLogSink.Instance = _fileLogSink;
             _fileLogSink.LogFileTooLarge += FileLogSink_LogFileTooLarge;
 
