@@ -184,7 +184,7 @@ public sealed class BracketHighlightRenderer : IBackgroundRenderer
             return;
         }
 
-        // Span the actual vertical extent of the bracket pair so adclosed lines are
+        // Span the actual vertical extent of the bracket pair so enclosed lines are
         // reached at their real center instead of being crossed at a fixed x column.
         drawingContext.DrawLine(pen, new Point(x, topY), new Point(x, bottomY));
     }

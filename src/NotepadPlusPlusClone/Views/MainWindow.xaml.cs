@@ -3039,10 +3039,8 @@ public partial class MainWindow : Window
         vm.IsContextMenuRegistered = initialContextMenuState;
 
         var knownExtensions = FileTypeDefinitions.GetAllExtensions();
-        var rememberedExtensions = System.Linq.Enumerable.ToList(
-            System.Linq.Enumerable.Distinct(
-                System.Linq.Enumerable.Concat(knownExtensions, _viewModel.Settings.CustomFileExtensions),
-                StringComparer.OrdinalIgnoreCase));
+        var rememberedExtensions = knownExtensions.Concat(_viewModel.Settings.CustomFileExtensions)
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var initialAssociations = _fileAssociationService.GetAssociatedExtensions(rememberedExtensions);
         vm.LoadFileAssociations(initialAssociations, _viewModel.Settings.CustomFileExtensions);
 
@@ -3057,7 +3055,7 @@ public partial class MainWindow : Window
         {
             LogUiAction("Preferences saved and applied");
             vm.SaveToSettings(_viewModel.Settings);
-            _viewModel.Settings.CustomFileExtensions = System.Linq.Enumerable.ToList(vm.GetCustomExtensions());
+            _viewModel.Settings.CustomFileExtensions = vm.GetCustomExtensions().ToList();
             _viewModel.SaveSettings();
             _viewModel.ApplySettings();
             FileLogSink.Instance?.SetEnabled(_viewModel.Settings.EnableFileLogging);
@@ -3067,10 +3065,8 @@ public partial class MainWindow : Window
                 ApplyContextMenuChange(vm.IsContextMenuRegistered);
             }
 
-            var rememberedAssociationExtensions = System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Distinct(
-                    System.Linq.Enumerable.Concat(knownExtensions, vm.GetCustomExtensions()),
-                    StringComparer.OrdinalIgnoreCase));
+            var rememberedAssociationExtensions = knownExtensions.Concat(vm.GetCustomExtensions())
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             ApplyFileAssociationChanges(vm.GetSelectedExtensions(), rememberedAssociationExtensions, initialAssociations);
 
             ApplyAndRefresh(_viewModel.Settings.Theme);
@@ -3239,7 +3235,7 @@ public partial class MainWindow : Window
 
     private void SplitGrid_DragOver(object sender, DragEventArgs e)
     {
-        if (e.Data.GetDataPresent("NotepadClone_TabDrag"))
+        if (e.Data.GetDataPresent(Behaviors.TabDragReorderBehavior.TAB_DRAG_FORMAT))
         {
             e.Effects = DragDropEffects.Move;
             e.Handled = true;
@@ -3248,10 +3244,10 @@ public partial class MainWindow : Window
 
     private void SplitGrid_Drop(object sender, DragEventArgs e)
     {
-        if (!e.Data.GetDataPresent("NotepadClone_TabDrag"))
+        if (!e.Data.GetDataPresent(Behaviors.TabDragReorderBehavior.TAB_DRAG_FORMAT))
             return;
 
-        var doc = e.Data.GetData("NotepadClone_TabDrag") as DocumentViewModel;
+        var doc = e.Data.GetData(Behaviors.TabDragReorderBehavior.TAB_DRAG_FORMAT) as DocumentViewModel;
         if (doc != null)
         {
             _viewModel!.MoveToOtherViewCommand.Execute(doc);
