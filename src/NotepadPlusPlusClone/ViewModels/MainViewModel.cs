@@ -93,7 +93,7 @@ public partial class MainViewModel : ObservableObject
     /// <summary>
     /// Gets or sets which pane the user's most recent interaction originated
     /// in (1 = top/primary, 2 = bottom/secondary). Commands that act on the
-    /// focused document route through #ActiveDocument or #ActiveDocumentPane2
+    /// focused document route through ActiveDocument or ActiveDocumentPane2
     /// based on this value rather than hard-coding pane 1.
     /// </summary>
     [ObservableProperty]
@@ -900,8 +900,8 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Gets the focused pane's document — #ActiveDocument or #ActiveDocumentPane2,
-    /// depending on #ActivePane.
+    /// Gets the focused pane's document — ActiveDocument or ActiveDocumentPane2,
+    /// depending on ActivePane.
     /// </summary>
     private DocumentViewModel? GetActiveDocumentForFocusedPane() => ActivePane == 2 ? ActiveDocumentPane2 : ActiveDocument;
 
@@ -1684,8 +1684,8 @@ public partial class MainViewModel : ObservableObject
         LogUserAction("Session state captured");
     }
 
-    // Produces one SessionTab per document in #documents (in order) — the shared capture loop
-    // that CaptureSessionState calls once per pane. #unsavedBudget is mutated as content is captured across both panes.
+    // Produces one SessionTab per document in documents (in order) — the shared capture loop
+    // that CaptureSessionState calls once per pane. unsavedBudget is mutated as content is captured across both panes.
     private static List<SessionTab> BuildSessionTabs(IEnumerable<DocumentViewModel> documents, ref long unsavedBudget, Dictionary<DocumentViewModel, int> documentIds, ref int nextId)
     {
         var tabs = new List<SessionTab>();
